@@ -25,10 +25,12 @@ namespace manager.Service
         private Dictionary<string, string> _versionInfo = new Dictionary<string, string>();
 
         private readonly ILogger logger;
+        private readonly string configUrl;
 
-        public ManagerService(ILoggerProvider loggerProvider)
+        public ManagerService(ILoggerProvider loggerProvider, IConfiguration configuration)
         {
             logger = loggerProvider.GetLogger("ManagerService");
+            configUrl = configuration["App:ConfigUrl"];
             InitConfig();
         }
 
@@ -40,7 +42,7 @@ namespace manager.Service
             Task.Run(() => {
                 try
                 {
-                    var url = "https://tools.example/obstoolsinfo/obsToolsInfo.json";
+                    var url = configUrl;
 
                     //这里使用using语句，会对HttpClient进行及时的释放，
                     //从而避免耗尽可用连接。
