@@ -118,6 +118,7 @@ namespace manager.UI
                 var window = UIHelper.CreateWindow(module, "main.xaml", "manager.main");
                 window.Show();
                 this.MainWindow = window;
+                this.notifyIcon = CreateNotifyIcon();
             });
         }
         UIElement CreateNotifyIcon()
