@@ -133,7 +133,7 @@ namespace Calabash.App.Common
                 try { provider.GetService(components[i]); }
                 catch (Exception ex)
                 {
-                    bus.Publish(new ComponetInitializeError(components[i].Name, ex.InnerException ?? ex));
+                    bus.Publish(new ComponetInitializeError(components[i].Name, (ex as TargetInvocationException)?.InnerException ?? ex));
                     return;
                 }
                 OnProgress?.Invoke(components.Count, i + 1);
