@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Microsoft.Extensions.DependencyInjection;
 using System.Threading.Tasks;
@@ -19,10 +20,10 @@ namespace manager.Service
         /// These dictionaries are filled on a background task after construction, so readers may
         /// see them empty until the download finishes, or forever if it fails.
         /// </summary>
-        private Dictionary<string, string> _toolsInfo = new Dictionary<string, string>();
-        private Dictionary<string, string> _obsInfo = new Dictionary<string, string>();
-        private Dictionary<string, string> _adInfo = new Dictionary<string, string>();
-        private Dictionary<string, string> _versionInfo = new Dictionary<string, string>();
+        private IDictionary<string, string> _toolsInfo = new ConcurrentDictionary<string, string>();
+        private IDictionary<string, string> _obsInfo = new ConcurrentDictionary<string, string>();
+        private IDictionary<string, string> _adInfo = new ConcurrentDictionary<string, string>();
+        private IDictionary<string, string> _versionInfo = new ConcurrentDictionary<string, string>();
 
         private readonly ILogger logger;
         private readonly string configUrl;

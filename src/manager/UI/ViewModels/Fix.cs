@@ -138,7 +138,7 @@ namespace manager.UI.ViewModels
 
         void StartFix()
         {
-            tokenSource = new CancellationTokenSource();
+            var tokenSource = this.tokenSource = new CancellationTokenSource();
 
             Task.Run(() =>
             {
@@ -173,11 +173,11 @@ namespace manager.UI.ViewModels
                             if (!tokenSource.IsCancellationRequested)
                             {
                                 ShowCustomMessage(fixStepList[i + 1]);
+                                StartOrCancelFix(0);
                             }
-                            StartOrCancelFix(0);
                             break;
                         }
-                        UpdateStep();
+                        UpdateStep(tokenSource);
                     }
                 }
                 catch (Exception ex)
@@ -472,15 +472,17 @@ namespace manager.UI.ViewModels
 
                 Process process = new Process();
                 process.StartInfo = start;
-                token.Register(() =>
+                using (token.Register(() =>
                 {
                     process.Kill();
                     process.Close();
                     process.Dispose();
-                });
-
-                process.Start();
-                process.WaitForExit();
+                }))
+                {
+                    process.Start();
+                    process.WaitForExit();
+                }
+                process.Dispose();
                 return true;
             }
             catch (Exception ex)
@@ -491,9 +493,9 @@ namespace manager.UI.ViewModels
             }
         }
 
-        void UpdateStep()
+        void UpdateStep(CancellationTokenSource tokenSource)
         {
-            if (this.tokenSource.IsCancellationRequested)
+            if (tokenSource.IsCancellationRequested)
             {
                 return;
             }
