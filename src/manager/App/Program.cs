@@ -43,7 +43,7 @@ namespace manager.App
             // likely to contend for the same port.
             var port = FreePort.FindNextAvailableTCPPort(new Random().Next(52152, 62535));
 
-            var host = new ManagerAppHost(configure, controller, environment_path, assemblies, port); ;
+            var host = new ManagerAppHost(configure, controller, environment_path, assemblies, port);
             host.Startup(args);
             // Keeps the mutex reachable until Run returns; without this the GC could collect it
             // and release single-instance ownership early.

@@ -8,7 +8,6 @@ using manager.Common;
 using System;
 using System.Linq;
 using System.Windows;
-using System.Windows.Markup;
 
 using static Calabash.Common.Messages;
 
@@ -30,8 +29,8 @@ namespace manager.UI
 
         public App(ICalabashServiceProvider serviceProvider, ILoggerProvider loggerProvider, ICalabashModule calabashModule, IComponentManger componentManger, IMessageBus messageBus)
         {
-            var config = serviceProvider.GetService<IManagerService>();
-            var service= serviceProvider.GetService<IToolsConfig>();
+            serviceProvider.GetService<IManagerService>();
+            serviceProvider.GetService<IToolsConfig>();
 
             this.logger = loggerProvider.GetLogger(nameof(App));
             this.messageBus = messageBus;
@@ -44,9 +43,8 @@ namespace manager.UI
 
         void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            if (e.ExceptionObject != null&& e.ExceptionObject is Exception)
+            if (e.ExceptionObject is Exception ex)
             {
-                var ex=e.ExceptionObject as Exception;
                 logger.Error(ex.Message);
                 logger.Error(ex.StackTrace);
             }
@@ -73,7 +71,6 @@ namespace manager.UI
         {
             Application.Current.Resources.MergedDictionaries.Clear();
 
-            var xr = new XamlReader();
             foreach (var item in serviceProvider.GetServices<IResourceDictionaryProvider>().SelectMany(p => p.Resources).ToList())
             {
                 base.Resources.MergedDictionaries.Add(item);
@@ -86,15 +83,14 @@ namespace manager.UI
         }
         void OnStatupProgress(int total, int completed)
         {
-            var value =(((double)completed / (double)total) * 90) + 9;
+            var value =(((double)completed / total) * 90) + 9;
             this.startupController.Process((int)value);
         }
         void OnMainWindowClose(MainWindowClose closeMessage)
         {
-            if (notifyIcon is Hardcodet.Wpf.TaskbarNotification.TaskbarIcon)
+            if (this.notifyIcon is Hardcodet.Wpf.TaskbarNotification.TaskbarIcon taskbarIcon)
             {
-                var notifyIcon = this.notifyIcon as Hardcodet.Wpf.TaskbarNotification.TaskbarIcon;
-                notifyIcon.ShowBalloonTip("", "小葫芦歌曲显示插件最小化到托盘", Hardcodet.Wpf.TaskbarNotification.BalloonIcon.None);
+                taskbarIcon.ShowBalloonTip("", "小葫芦歌曲显示插件最小化到托盘", Hardcodet.Wpf.TaskbarNotification.BalloonIcon.None);
             }
         }
 
@@ -133,8 +129,7 @@ namespace manager.UI
             try
             {
                 this.componetManger.ShutDown();
-                if (this.notifyIcon is IDisposable)
-                    (this.notifyIcon as IDisposable).Dispose();
+                (this.notifyIcon as IDisposable)?.Dispose();
             }
             catch (Exception ex)
             {
@@ -144,13 +139,13 @@ namespace manager.UI
 
         public new virtual void Shutdown()
         {
-            ((MainWindow as FrameworkElement)?.DataContext as IViewModel)?.Dispose();
+            (MainWindow?.DataContext as IViewModel)?.Dispose();
             base.Shutdown();
         }
 
         public virtual new void Shutdown(int exitCode)
         {
-            ((MainWindow as FrameworkElement)?.DataContext as IViewModel)?.Dispose();
+            (MainWindow?.DataContext as IViewModel)?.Dispose();
             base.Shutdown(exitCode);
         }
 
