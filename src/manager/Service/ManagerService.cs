@@ -108,13 +108,13 @@ namespace manager.Service
                             JObject torsaViaDL = _result["torsavia"].Value<JObject>();
                             if (torsaViaDL != null)
                             {
-                                string obs_32 = torsaViaDL["32"].Value<string>();
-                                string obs_64 = torsaViaDL["64"].Value<string>();
+                                string torsavia_32 = torsaViaDL["32"].Value<string>();
+                                string torsavia_64 = torsaViaDL["64"].Value<string>();
 
                                 // These entries share _obsInfo with the OBS links, so their keys
                                 // must stay distinct from the ones added above.
-                                _obsInfo.Add("torsavia_32", obs_32);
-                                _obsInfo.Add("torsavia_64", obs_64);
+                                _obsInfo.Add("torsavia_32", torsavia_32);
+                                _obsInfo.Add("torsavia_64", torsavia_64);
                             }
 
                             //获取广告相关信息（title， desc， pic）
